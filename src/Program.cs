@@ -163,7 +163,7 @@ namespace DeadIslandBIN
                 for (int i = 0; i < (txtsize / 2); i++)
                 {
                     converter.Read(ido, 0, 2);
-                    if (ido[0] == 0x0A)
+                    if (ido[0] == 0x0A & ido[1] == 0x00)
                     {
                         linenrO++;// Get the number of linenr from translated file
                     }
