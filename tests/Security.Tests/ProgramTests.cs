@@ -21,6 +21,11 @@ namespace DeadIslandBIN.Tests
             ("PATH", "a\\b"),
         };
 
+        // What extracting Entries writes: BOM, then a key=value line each, CR and LF escaped.
+        static readonly byte[] EntriesText = new byte[] { 0xFF, 0xFE }
+            .Concat(Encoding.Unicode.GetBytes("HELLO=Hello\r\nTWO=Line1\\r\\nLine2\r\nPATH=a\\b\r\n"))
+            .ToArray();
+
         readonly string dir = Directory.CreateTempSubdirectory("security-tests-").FullName;
 
         public void Dispose() => Directory.Delete(dir, true);
@@ -96,10 +101,7 @@ namespace DeadIslandBIN.Tests
 
             Assert.Contains("Done", Run(bin));
 
-            byte[] expected = new byte[] { 0xFF, 0xFE }
-                .Concat(Encoding.Unicode.GetBytes("HELLO=Hello\r\nTWO=Line1\\r\\nLine2\r\nPATH=a\\b\r\n"))
-                .ToArray();
-            Assert.Equal(expected, File.ReadAllBytes(bin + ".txt"));
+            Assert.Equal(EntriesText, File.ReadAllBytes(bin + ".txt"));
         }
 
         [Fact]
@@ -128,15 +130,11 @@ namespace DeadIslandBIN.Tests
         [Fact]
         public void ExtractReadsABigEndianCountAsTheSameText()
         {
-            string bin = WriteBin(Bin(Entries));
-            Run(bin);
-            byte[] littleEndianText = File.ReadAllBytes(bin + ".txt");
-            File.Delete(bin + ".txt");
+            string bin = WriteBin(Bin(Entries, bigEndian: true));
 
-            WriteBin(Bin(Entries, bigEndian: true));
             Run(bin);
 
-            Assert.Equal(littleEndianText, File.ReadAllBytes(bin + ".txt"));
+            Assert.Equal(EntriesText, File.ReadAllBytes(bin + ".txt"));
         }
 
         [Fact]
