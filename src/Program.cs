@@ -303,15 +303,15 @@ namespace DeadIslandBIN
             for (int i = 0; i < hossz; i++)
             {
                 infile.Read(buff, 0, 2);
-                if (buff[0] == 0x5C)
+                if (buff[0] == 0x5C & buff[1] == 0x00)
                 {
                     infile.Read(buff2, 0, 2);
-                    if (buff2[0] == 0x6E)
+                    if (buff2[0] == 0x6E & buff2[1] == 0x00)
                     {
                         outfile.WriteByte(0x0A);
                         outfile.WriteByte(0x00);
                     }
-                    else if (buff2[0] == 0x72)
+                    else if (buff2[0] == 0x72 & buff2[1] == 0x00)
                     {
                         outfile.WriteByte(0x0D);
                         outfile.WriteByte(0x00);
@@ -354,7 +354,7 @@ namespace DeadIslandBIN
                     inss.Read(chars, 0, 2);
                     // "\n" and "\r" escapes take two units in the text but count as one character.
                     // Any other backslash counts alone.
-                    if (chars[0] != 0x6E & chars[0] != 0x72)
+                    if (chars[1] != 0x00 | (chars[0] != 0x6E & chars[0] != 0x72))
                     {
                         inss.Seek(-2, SeekOrigin.Current);
                     }

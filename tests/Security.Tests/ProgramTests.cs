@@ -140,8 +140,10 @@ namespace DeadIslandBIN.Tests
         [Fact]
         public void RepackOfUntouchedTextGivesBackTheOriginalBytes()
         {
-            // The low byte of 上 (U+4E0A) and Њ (U+040A) is that of LF.
-            byte[] original = Bin(Entries.Append(("UP", "上")).Append(("SR", "Њ")).ToArray());
+            // The low byte of 上 (U+4E0A) and Њ (U+040A) is that of LF, of Ŝ (U+015C) that of a
+            // backslash, and of Ů (U+016E) that of n.
+            byte[] original = Bin(Entries.Append(("UP", "上")).Append(("SR", "Њ"))
+                .Append(("EO", "Ŝnuro")).Append(("DIR", "C:\\Ůl")).ToArray());
             string bin = WriteBin(original);
             Run(bin);
 
