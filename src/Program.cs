@@ -192,7 +192,7 @@ namespace DeadIslandBIN
                     for (int i = 0; i < linenrO; i++)
                     {
                         // The key runs to the first "=", so a key holding "=" is split there.
-                        // Escapes count as one character, matching CopyTextUni2.
+                        // Keys are copied unit by unit, so escapes are not folded in their count.
                         int hossz2 = CountMe(converter, 0x3D);// "="
                         ido = BitConverter.GetBytes(hossz2);
                         // Only the low 16 bits of the length are written, so 70000 becomes 4464.
@@ -349,11 +349,11 @@ namespace DeadIslandBIN
                     break;
                 }
 
-                if (chars[0] == 0x5C & chars[1] == 0x00)
+                if (chars[0] == 0x5C & chars[1] == 0x00 & end == 0x0D)
                 {
                     inss.Read(chars, 0, 2);
-                    // "\n" and "\r" escapes take two units in the text but count as one character.
-                    // Any other backslash counts alone.
+                    // "\n" and "\r" escapes in a value take two units in the text but count as one
+                    // character. Any other backslash counts alone.
                     if (chars[1] != 0x00 | (chars[0] != 0x6E & chars[0] != 0x72))
                     {
                         inss.Seek(-2, SeekOrigin.Current);
