@@ -169,6 +169,12 @@ namespace DeadIslandBIN
                     }
                 }
 
+                // A last line without its line end is counted too.
+                if (txtsize > 2 & (ido[0] != 0x0A | ido[1] != 0x00))
+                {
+                    linenrO++;
+                }
+
                 // Return to the beginning of the stream
                 converter.Seek(0, SeekOrigin.Begin);
 
@@ -202,14 +208,14 @@ namespace DeadIslandBIN
                         converter.Seek(2, SeekOrigin.Current);// skipping "="
 
                         // The value runs up to the CR that the extractor wrote before each line
-                        // end.
+                        // end, or to an LF or the end of the file.
                         hossz2 = CountMe(converter, 0x0D);
                         ido = BitConverter.GetBytes(hossz2);
                         NEWbin.Write(ido, 0, 2);
                         CopyTextUni2(converter, NEWbin, hossz2);
 
-                        // Skips the CR and LF units, 2 bytes each.
-                        converter.Seek(0x4, SeekOrigin.Current);// skipping 4Byte char
+                        // Skips the CR and LF units, 2 bytes each, or a lone LF unit.
+                        converter.Seek(converter.ReadByte() == 0x0D ? 3 : 1, SeekOrigin.Current);
                     }
                 }
                 else
@@ -340,21 +346,24 @@ namespace DeadIslandBIN
 
             while (true)
             {
-                inss.Read(chars, 0, 2);
+                // The end of the file ends the count as well.
+                if (inss.Read(chars, 0, 2) == 0)
+                {
+                    break;
+                }
 
                 // Matches only the low byte plus a zero high byte, so only the exact character
-                // ends the count.
-                if (chars[0] == end & chars[1] == 0x00)
+                // ends the count; a value's count also ends at an LF.
+                if ((chars[0] == end | (end == 0x0D & chars[0] == 0x0A)) & chars[1] == 0x00)
                 {
                     break;
                 }
 
                 if (chars[0] == 0x5C & chars[1] == 0x00 & end == 0x0D)
                 {
-                    inss.Read(chars, 0, 2);
                     // "\n" and "\r" escapes in a value take two units in the text but count as one
                     // character. Any other backslash counts alone.
-                    if (chars[1] != 0x00 | (chars[0] != 0x6E & chars[0] != 0x72))
+                    if (inss.Read(chars, 0, 2) != 0 & (chars[1] != 0x00 | (chars[0] != 0x6E & chars[0] != 0x72)))
                     {
                         inss.Seek(-2, SeekOrigin.Current);
                     }

@@ -109,8 +109,9 @@ namespace DeadIslandBIN.Tests
         {
             string bin = WriteBin(Bin(Entries));
             Run(bin);
+            // Saved by an editor with LF line ends, and with no line end after the new last line.
             string text = File.ReadAllText(bin + ".txt", Encoding.Unicode)
-                .Replace("HELLO=Hello", "HELLO=Hallo\\nWelt") + "NEW=Neu\r\n";
+                .Replace("HELLO=Hello", "HELLO=Hallo\\nWelt").Replace("\r\n", "\n") + "NEW=Neu";
             File.WriteAllText(bin + ".txt", text, Encoding.Unicode);
 
             string output = Run(bin);
