@@ -311,7 +311,11 @@ namespace DeadIslandBIN
                 infile.Read(buff, 0, 2);
                 if (buff[0] == 0x5C & buff[1] == 0x00)
                 {
-                    infile.Read(buff2, 0, 2);
+                    // A backslash at the end of the file starts no escape.
+                    if (infile.Read(buff2, 0, 2) == 0)
+                    {
+                        buff2[0] = 0x00;
+                    }
                     if (buff2[0] == 0x6E & buff2[1] == 0x00)
                     {
                         outfile.WriteByte(0x0A);

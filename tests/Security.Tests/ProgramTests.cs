@@ -111,7 +111,7 @@ namespace DeadIslandBIN.Tests
             Run(bin);
             // Saved by an editor with LF line ends, and with no line end after the new last line.
             string text = File.ReadAllText(bin + ".txt", Encoding.Unicode)
-                .Replace("HELLO=Hello", "HELLO=Hallo\\nWelt").Replace("\r\n", "\n") + "NEW=Neu";
+                .Replace("HELLO=Hello", "HELLO=Hallo\\nWelt").Replace("\r\n", "\n") + "NEW=Neu\\nC:\\";
             File.WriteAllText(bin + ".txt", text, Encoding.Unicode);
 
             string output = Run(bin);
@@ -123,7 +123,7 @@ namespace DeadIslandBIN.Tests
                 ("HELLO", "Hallo\nWelt"),
                 ("TWO", "Line1\r\nLine2"),
                 ("PATH", "a\\b"),
-                ("NEW", "Neu"),
+                ("NEW", "Neu\nC:\\"),
             };
             Assert.Equal(Bin(edited), File.ReadAllBytes(bin + "2"));
         }
