@@ -48,64 +48,64 @@ namespace DeadIslandBIN
         /// <param name="assemblyName">Exe file name</param>
         static void Extractor(string filename, string assemblyName)
         {
-            FileStream looper = File.OpenRead(filename);
-            FileStream converter = File.OpenWrite(filename + ".txt");
+            FileStream binFile = File.OpenRead(filename);
+            FileStream txtFile = File.OpenWrite(filename + ".txt");
 
-            byte[] unid = new byte[2];
-            byte[] unsi = new byte[4];
+            byte[] lengthBytes = new byte[2];
+            byte[] countBytes = new byte[4];
             byte[] endline = new byte[4] { 0x0D, 0x00, 0x0A, 0x00 };
 
-            int Letter_Endian = 0;
+            int bigEndian = 0;
 
             // Check the bin's number format little-endian or big-endian
-            looper.Seek(0, SeekOrigin.End);
-            long filesize = looper.Position;
-            looper.Seek(0, SeekOrigin.Begin);
-            looper.Read(unsi, 0, 4);
+            binFile.Seek(0, SeekOrigin.End);
+            long filesize = binFile.Position;
+            binFile.Seek(0, SeekOrigin.Begin);
+            binFile.Read(countBytes, 0, 4);
             // The first 4 bytes are skipped; the second 4 bytes hold the entry count.
-            looper.Read(unsi, 0, 4);
+            binFile.Read(countBytes, 0, 4);
 
             // A count whose first two bytes are zero is taken as big-endian. For example, bytes 00
             // 00 01 2C reverse to 300.
-            if (unsi[0] == 0x00 & unsi[1] == 0x00)
+            if (countBytes[0] == 0x00 & countBytes[1] == 0x00)
             {
-                Letter_Endian = 1;
+                bigEndian = 1;
             }
 
-            if (Letter_Endian == 1)
+            if (bigEndian == 1)
             {
-                Array.Reverse(unsi);
+                Array.Reverse(countBytes);
             }
 
-            int Linenr = BitConverter.ToInt32(unsi, 0);
+            int Linenr = BitConverter.ToInt32(countBytes, 0);
             // Byte Order Marks for UTF-16
-            converter.WriteByte(0xFF);
-            converter.WriteByte(0xFE);
+            txtFile.WriteByte(0xFF);
+            txtFile.WriteByte(0xFE);
 
             // Each entry is a key stored as one byte per character, then a value stored as UTF-16
             // code units, each preceded by its own 16-bit length, read little-endian whatever the
             // header order.
             for (int i = 0; i < Linenr; i++)
             {
-                looper.Read(unid, 0, 2);
+                binFile.Read(lengthBytes, 0, 2);
                 // The key is widened to UTF-16 by adding a zero high byte, so the whole text file
                 // stays UTF-16 LE.
-                CopyTextASCII2Unicode(looper, converter, BitConverter.ToInt16(unid, 0));
+                CopyTextASCII2Unicode(binFile, txtFile, BitConverter.ToInt16(lengthBytes, 0));
 
-                converter.WriteByte(0x3D);// "="
-                converter.WriteByte(0x00);
+                txtFile.WriteByte(0x3D);// "="
+                txtFile.WriteByte(0x00);
 
-                looper.Read(unid, 0, 2);
+                binFile.Read(lengthBytes, 0, 2);
                 // The value length counts 2-byte units, not bytes: a length of 5 reads 10 bytes.
-                CopyTextUni(looper, converter, BitConverter.ToInt16(unid, 0));
+                CopyTextUni(binFile, txtFile, BitConverter.ToInt16(lengthBytes, 0));
                 // Every entry ends with CR LF in UTF-16, which the repacker relies on to count
                 // entries and to skip between them.
-                converter.Write(endline, 0, 4);
+                txtFile.Write(endline, 0, 4);
             }
 
-            looper.Close();
-            converter.Flush();
-            converter.Close();
+            binFile.Close();
+            txtFile.Flush();
+            txtFile.Close();
 
             Console.WriteLine("Done");
         }
