@@ -58,9 +58,6 @@ namespace DeadIslandBIN
             int bigEndian = 0;
 
             // Check the bin's number format little-endian or big-endian
-            binFile.Seek(0, SeekOrigin.End);
-            long filesize = binFile.Position;
-            binFile.Seek(0, SeekOrigin.Begin);
             binFile.Read(countBytes, 0, 4);
             // The first 4 bytes are skipped; the second 4 bytes hold the entry count.
             binFile.Read(countBytes, 0, 4);
