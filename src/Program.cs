@@ -124,95 +124,95 @@ namespace DeadIslandBIN
                 Console.WriteLine("Repacking.......");
 
                 FileStream Original = File.OpenRead(filename);
-                FileStream converter = File.OpenRead(filename + ".txt");
+                FileStream txtFile = File.OpenRead(filename + ".txt");
                 FileStream NEWbin = File.OpenWrite(filename + "2");
 
-                byte[] ido = new byte[2];
-                byte[] szoveg = new byte[4];
-                int Endianfile = 0;
+                byte[] buffer = new byte[2];
+                byte[] countBytes = new byte[4];
+                int bigEndian = 0;
 
-                int linenrO = 0;
+                int txtLinenr = 0;
 
                 // Get file size
-                converter.Seek(0, SeekOrigin.End);
-                int txtsize = (int)converter.Position;
-                converter.Seek(0, SeekOrigin.Begin);
+                txtFile.Seek(0, SeekOrigin.End);
+                int txtsize = (int)txtFile.Position;
+                txtFile.Seek(0, SeekOrigin.Begin);
 
                 // Get the linenr at the beginning of the original bin file
-                Original.Read(szoveg, 0, 4);
-                Original.Read(szoveg, 0, 4);
+                Original.Read(countBytes, 0, 4);
+                Original.Read(countBytes, 0, 4);
                 Original.Close();
 
                 // Check the bin's number format little-endian or big-endian
-                if (szoveg[0] == 0x00 & szoveg[1] == 0x00)
+                if (countBytes[0] == 0x00 & countBytes[1] == 0x00)
                 {
-                    Endianfile = 1;
+                    bigEndian = 1;
                 }
 
-                if (Endianfile == 1)
+                if (bigEndian == 1)
                 {
-                    Array.Reverse(szoveg);
+                    Array.Reverse(countBytes);
                 }
 
-                int Linenr = BitConverter.ToInt32(szoveg, 0);
+                int Linenr = BitConverter.ToInt32(countBytes, 0);
 
-                // linenrO is the translated linenr
+                // txtLinenr is the translated linenr
                 for (int i = 0; i < (txtsize / 2); i++)
                 {
-                    converter.Read(ido, 0, 2);
-                    if (ido[0] == 0x0A & ido[1] == 0x00)
+                    txtFile.Read(buffer, 0, 2);
+                    if (buffer[0] == 0x0A & buffer[1] == 0x00)
                     {
-                        linenrO++;// Get the number of linenr from translated file
+                        txtLinenr++;// Get the number of linenr from translated file
                     }
                 }
 
                 // A last line without its line end is counted too.
-                if (txtsize > 2 & (ido[0] != 0x0A | ido[1] != 0x00))
+                if (txtsize > 2 & (buffer[0] != 0x0A | buffer[1] != 0x00))
                 {
-                    linenrO++;
+                    txtLinenr++;
                 }
 
                 // Return to the beginning of the stream
-                converter.Seek(0, SeekOrigin.Begin);
+                txtFile.Seek(0, SeekOrigin.Begin);
 
-                if (Linenr != linenrO)
+                if (Linenr != txtLinenr)
                 {
-                    Console.WriteLine("BIN Linenumber and TXT linenumber dont match(bin-txt): " + Linenr + " - " + linenrO +
+                    Console.WriteLine("BIN Linenumber and TXT linenumber dont match(bin-txt): " + Linenr + " - " + txtLinenr +
                         "\nThe tool will generate a correct new bin file, game might work incorrectly");
                     Console.WriteLine("\nEnter to continue");
                     Console.Read();
                 }
 
-                converter.Read(ido, 0, 2);
+                txtFile.Read(buffer, 0, 2);
                 // Only a UTF-16 LE BOM is accepted, because every later read assumes 2-byte
                 // little-endian units.
-                if (ido[0] == 0xFF & ido[1] == 0xFE)
+                if (buffer[0] == 0xFF & buffer[1] == 0xFE)
                 {
                     // Write 1 and the new linenr
                     NEWbin.Write(BitConverter.GetBytes(0x00000001), 0, 4);
-                    NEWbin.Write(BitConverter.GetBytes(linenrO), 0, 4);
+                    NEWbin.Write(BitConverter.GetBytes(txtLinenr), 0, 4);
 
-                    for (int i = 0; i < linenrO; i++)
+                    for (int i = 0; i < txtLinenr; i++)
                     {
                         // The key runs to the first "=", so a key holding "=" is split there.
                         // Keys are copied unit by unit, so escapes are not folded in their count.
-                        int hossz2 = CountMe(converter, 0x3D);// "="
-                        ido = BitConverter.GetBytes(hossz2);
+                        int length = CountMe(txtFile, 0x3D);// "="
+                        buffer = BitConverter.GetBytes(length);
                         // Only the low 16 bits of the length are written, so 70000 becomes 4464.
-                        NEWbin.Write(ido, 0, 2);
-                        CopyTextUnicode2ASCII(converter, NEWbin, hossz2);
+                        NEWbin.Write(buffer, 0, 2);
+                        CopyTextUnicode2ASCII(txtFile, NEWbin, length);
 
-                        converter.Seek(2, SeekOrigin.Current);// skipping "="
+                        txtFile.Seek(2, SeekOrigin.Current);// skipping "="
 
                         // The value runs up to the CR that the extractor wrote before each line
                         // end, or to an LF or the end of the file.
-                        hossz2 = CountMe(converter, 0x0D);
-                        ido = BitConverter.GetBytes(hossz2);
-                        NEWbin.Write(ido, 0, 2);
-                        CopyTextUni2(converter, NEWbin, hossz2);
+                        length = CountMe(txtFile, 0x0D);
+                        buffer = BitConverter.GetBytes(length);
+                        NEWbin.Write(buffer, 0, 2);
+                        CopyTextUni2(txtFile, NEWbin, length);
 
                         // Skips the CR and LF units, 2 bytes each, or a lone LF unit.
-                        converter.Seek(converter.ReadByte() == 0x0D ? 3 : 1, SeekOrigin.Current);
+                        txtFile.Seek(txtFile.ReadByte() == 0x0D ? 3 : 1, SeekOrigin.Current);
                     }
                 }
                 else
@@ -221,7 +221,7 @@ namespace DeadIslandBIN
                     Console.Read();
                 }
 
-                converter.Close();
+                txtFile.Close();
                 NEWbin.Flush();
                 NEWbin.Close();
 
