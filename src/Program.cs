@@ -249,10 +249,10 @@ namespace DeadIslandBIN
         }
 
         // Copy normal ASCII text into Unicode
-        static void CopyTextASCII2Unicode(FileStream infile, FileStream outfile, int hossz)
+        static void CopyTextASCII2Unicode(FileStream infile, FileStream outfile, int length)
         {
             byte[] buff = new byte[2];
-            for (int i = 0; i < hossz; i++)
+            for (int i = 0; i < length; i++)
             {
                 infile.Read(buff, 0, 1);
                 buff[1] = 0x00;
@@ -260,10 +260,10 @@ namespace DeadIslandBIN
             }
         }
 
-        static void CopyTextUnicode2ASCII(FileStream infile, FileStream outfile, int hossz)
+        static void CopyTextUnicode2ASCII(FileStream infile, FileStream outfile, int length)
         {
             byte[] buff = new byte[2];
-            for (int i = 0; i < hossz; i++)
+            for (int i = 0; i < length; i++)
             {
                 // Keeps the low byte only, so characters above 0xFF lose their high byte in keys.
                 infile.Read(buff, 0, 2);
@@ -272,7 +272,7 @@ namespace DeadIslandBIN
         }
 
         // Copy Unicode text
-        static void CopyTextUni(FileStream infile, FileStream outfile, int hossz)
+        static void CopyTextUni(FileStream infile, FileStream outfile, int length)
         {
             byte[] buffer = new byte[2];
             // LF and CR inside a value become the two-character escapes \n and \r. This keeps each
@@ -280,7 +280,7 @@ namespace DeadIslandBIN
             byte[] n = new byte[] { 0x5C, 0x00, 0x6E, 0x00 };
             byte[] r = new byte[] { 0x5C, 0x00, 0x72, 0x00 };
 
-            for (int i = 0; i < hossz; i++)
+            for (int i = 0; i < length; i++)
             {
                 infile.Read(buffer, 0, 2);
 
@@ -299,11 +299,11 @@ namespace DeadIslandBIN
             }
         }
 
-        static void CopyTextUni2(FileStream infile, FileStream outfile, int hossz)
+        static void CopyTextUni2(FileStream infile, FileStream outfile, int length)
         {
             byte[] buff = new byte[2];
             byte[] buff2 = new byte[2];
-            for (int i = 0; i < hossz; i++)
+            for (int i = 0; i < length; i++)
             {
                 infile.Read(buff, 0, 2);
                 if (buff[0] == 0x5C & buff[1] == 0x00)
@@ -339,16 +339,16 @@ namespace DeadIslandBIN
         }
 
         // número de caracteres no vs carácter final (EN: number of chars vs end char) 
-        static int CountMe(FileStream inss, byte end)
+        static int CountMe(FileStream infile, byte end)
         {
             byte[] chars = new byte[2];
-            int x = 0;
-            int start = (int)inss.Position;
+            int count = 0;
+            int start = (int)infile.Position;
 
             while (true)
             {
                 // The end of the file ends the count as well.
-                if (inss.Read(chars, 0, 2) == 0)
+                if (infile.Read(chars, 0, 2) == 0)
                 {
                     break;
                 }
@@ -364,16 +364,16 @@ namespace DeadIslandBIN
                 {
                     // "\n" and "\r" escapes in a value take two units in the text but count as one
                     // character. Any other backslash counts alone.
-                    if (inss.Read(chars, 0, 2) != 0 & (chars[1] != 0x00 | (chars[0] != 0x6E & chars[0] != 0x72)))
+                    if (infile.Read(chars, 0, 2) != 0 & (chars[1] != 0x00 | (chars[0] != 0x6E & chars[0] != 0x72)))
                     {
-                        inss.Seek(-2, SeekOrigin.Current);
+                        infile.Seek(-2, SeekOrigin.Current);
                     }
                 }
-                x++;
+                count++;
             }
             // Rewinds so the copy routine reads the same characters that were just counted.
-            inss.Seek(start, SeekOrigin.Begin);
-            return x;
+            infile.Seek(start, SeekOrigin.Begin);
+            return count;
         }
     }
 }
