@@ -338,7 +338,7 @@ namespace DeadIslandBIN
             }
         }
 
-        // número de caracteres no vs carácter final (EN: number of chars vs end char) 
+        // Number of chars up to the end char
         static int CountMe(FileStream infile, byte end)
         {
             byte[] chars = new byte[2];
