@@ -309,16 +309,13 @@ namespace DeadIslandBIN
                 if (buff[0] == 0x5C & buff[1] == 0x00)
                 {
                     // A backslash at the end of the file starts no escape.
-                    if (infile.Read(buff2, 0, 2) == 0)
-                    {
-                        buff2[0] = 0x00;
-                    }
-                    if (buff2[0] == 0x6E & buff2[1] == 0x00)
+                    int read = infile.Read(buff2, 0, 2);
+                    if (read != 0 & buff2[0] == 0x6E & buff2[1] == 0x00)
                     {
                         outfile.WriteByte(0x0A);
                         outfile.WriteByte(0x00);
                     }
-                    else if (buff2[0] == 0x72 & buff2[1] == 0x00)
+                    else if (read != 0 & buff2[0] == 0x72 & buff2[1] == 0x00)
                     {
                         outfile.WriteByte(0x0D);
                         outfile.WriteByte(0x00);
@@ -326,8 +323,8 @@ namespace DeadIslandBIN
                     else
                     {
                         // A backslash that starts no known escape is copied as itself. The seek
-                        // returns the following unit so it is read on the next pass.
-                        infile.Seek(-2, SeekOrigin.Current);
+                        // returns the following unit, if any, so it is read on the next pass.
+                        infile.Seek(-read, SeekOrigin.Current);
                         outfile.Write(buff, 0, 2);
                     }
                 }
